@@ -13,15 +13,16 @@ internal static class Program
         store.AddFloorBox(2, 12, 4f);
         store.AddFloorBox(3, 12, 6f);
         store.AddFloorBox(4, 12, 40f);
-        Data_Container storage = store.AddStorage(10f, 5, 12, 6, 12, 7, 12, -1, -1, -1, -1, -1, -1, -1, -1);
-        Data_Container[] shelves = { store.AddShelf(12f, 5, 3), store.AddShelf(14f, 6, 0), store.AddShelf(16f, 7, 10) };
+        Data_Container storage = store.AddStorage(10f, 5, 12, 6, 12, 7, 12, 8, 12, -1, -1, -1, -1);
+        Data_Container[] shelves = { store.AddShelf(12f, 5, 3), store.AddShelf(14f, 6, 0), store.AddShelf(16f, 7, 10),
+            store.AddShelf(18f, 8, 17) };
         NPC_Info restocker = store.AddEmployee(2, 2, 10f);
         restocker.productAvailableArray = new[] { 0, 0, 0, 0, 5 };
-        // Task entries: shelf, row, storage, slot, product, and a sixth field.
-        manager.lowProductCountList.Add("0|0|0|0|5|0");
-        manager.mediumProductCountList.Add("1|0|0|2|6|0");
+        // Task entries: shelf, row, storage, slot, product, and a sixth field, lowest rows first.
+        manager.lowProductCountList.Add("1|0|0|2|6|0");
+        manager.mediumProductCountList.Add("0|0|0|0|5|0");
         manager.highProductCountList.Add("2|0|0|4|7|0");
-        manager.veryHighProductCountList.Add("2|0|0|4|7|0");
+        manager.veryHighProductCountList.Add("3|0|0|6|8|0");
 
         store.RunUntilIdle(frame => Console.WriteLine("frame " + frame + ": storage employee " + Describe(storer)
             + "; restocker " + Describe(restocker)));

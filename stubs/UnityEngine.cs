@@ -136,8 +136,7 @@ namespace UnityEngine
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
-
-        public Transform parent { get; private set; }
+        private Transform parent;
 
         public int childCount { get { return children.Count; } }
 
