@@ -84,12 +84,17 @@ public sealed class Store : IDisposable
     public static int BoxesShown(NPC_Info employee)
     {
         Transform item = employee.transform.Find("EquippedItem");
-        if (item.childCount == 0) return 0;
-        int shown = 1;
-        for (int i = 0; i < item.GetChild(0).childCount; i++) {
-            if (item.GetChild(0).GetChild(i).name == "TripleBoxExtra") shown++;
+        return item.childCount == 0 ? 0 : 1 + Extras(item.GetChild(0)).Count;
+    }
+
+    // The extras stacked on a carried box, bottom first.
+    public static List<Transform> Extras(Transform baseBox)
+    {
+        List<Transform> extras = new List<Transform>();
+        for (int i = 0; i < baseBox.childCount; i++) {
+            if (baseBox.GetChild(i).name == "TripleBoxExtra") extras.Add(baseBox.GetChild(i));
         }
-        return shown;
+        return extras;
     }
 
     public void Dispose()

@@ -130,13 +130,13 @@ public sealed class TripleBoxEmployeesPluginTests : IDisposable
         employee.RpcEquipNPCItem(7, 2);
         employee.RpcEquipNPCItem(7, 3);
         Transform baseBox = employee.transform.Find("EquippedItem").GetChild(0);
-        Assert.Equal(new[] { 0.62f, 1.24f }, Extras(baseBox).Select(extra => extra.position.y - baseBox.position.y));
+        Assert.Equal(new[] { 0.62f, 1.24f }, Store.Extras(baseBox).Select(extra => extra.position.y - baseBox.position.y));
         employee.RpcEquipNPCItem(6, 2);
-        Assert.Equal(new[] { 3 }, Extras(baseBox).Select(extra => extra.GetComponent<BoxVisualProduct>().ProductId));
-        Assert.Equal(0.62f, Extras(baseBox).Single().position.y - baseBox.position.y);
+        Assert.Equal(new[] { 3 }, Store.Extras(baseBox).Select(extra => extra.GetComponent<BoxVisualProduct>().ProductId));
+        Assert.Equal(0.62f, Store.Extras(baseBox).Single().position.y - baseBox.position.y);
         // With no extra of that product, the first extra goes and the base box takes its product.
         employee.RpcEquipNPCItem(6, 9);
-        Assert.Empty(Extras(baseBox));
+        Assert.Empty(Store.Extras(baseBox));
         Assert.Equal(3, baseBox.GetComponent<BoxVisualProduct>().ProductId);
         employee.RpcEquipNPCItem(7, 4);
         employee.RpcEquipNPCItem(0, 0);
@@ -217,14 +217,5 @@ public sealed class TripleBoxEmployeesPluginTests : IDisposable
         restocker.productAvailableArray = new[] { 0, 0, 0, 0, 5 };
         store.Manager.highProductCountList.AddRange(new[] { "1|0|0|2|6|0", "2|0|1|0|7|0" });
         return restocker;
-    }
-
-    private static List<Transform> Extras(Transform baseBox)
-    {
-        List<Transform> extras = new List<Transform>();
-        for (int i = 0; i < baseBox.childCount; i++) {
-            if (baseBox.GetChild(i).name == "TripleBoxExtra") extras.Add(baseBox.GetChild(i));
-        }
-        return extras;
     }
 }
