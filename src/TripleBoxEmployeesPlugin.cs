@@ -445,7 +445,7 @@ namespace TripleBoxEmployees
                 // Items 6 and 7 are handled here only and never reach the game's own handler.
                 if (__0 == 6) { ConsumeVisual(__instance, __1); return false; }
                 if (__0 == 7) { AppendExtraVisual(__instance, __1); return false; }
-                if (__instance.taskPriority != 2 && __instance.taskPriority != 3) return true;
+                if (__instance.taskPriority != Restocker && __instance.taskPriority != Storage) return true;
                 Transform item = __instance.transform.Find("EquippedItem");
                 if (item == null) return true;
                 if (__0 == 0) {
@@ -484,7 +484,7 @@ namespace TripleBoxEmployees
             {
                 // Tags each newly equipped box with its product, so ConsumeVisual can match extras
                 // by product id later.
-                if (__0 != 1 || (__instance.taskPriority != 2 && __instance.taskPriority != 3) || __instance.instantiatedOBJ == null) return;
+                if (__0 != 1 || (__instance.taskPriority != Restocker && __instance.taskPriority != Storage) || __instance.instantiatedOBJ == null) return;
                 BoxVisualProduct visual = __instance.instantiatedOBJ.GetComponent<BoxVisualProduct>();
                 if (visual == null) visual = __instance.instantiatedOBJ.AddComponent<BoxVisualProduct>();
                 visual.ProductId = __1;
